@@ -1,0 +1,35 @@
+using System;
+using System.Net.Sockets;
+
+namespace Valrovio.Framework.Network
+{
+    public class PortTester
+    {
+        public static bool ConnectToPortSuccessful(string hostname, int port)
+        {
+            TcpClient clnt = new TcpClient();
+
+            try
+            {
+                clnt.Connect(hostname, port);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+
+        }
+
+        public static bool ConnectToPortSuccessful(string hostname, int port, int timeoutmilliseconds)
+        {
+            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            IAsyncResult result = s.BeginConnect(hostname, port, null, null);
+
+            bool success = result.AsyncWaitHandle.WaitOne(timeoutmilliseconds, true);
+            s.Close();
+           
+            return success;
+        }
+    }
+}
