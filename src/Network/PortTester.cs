@@ -26,7 +26,7 @@ namespace Valrovio.Framework.Network
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IAsyncResult result = s.BeginConnect(hostname, port, null, null);
 
-            bool success = result.AsyncWaitHandle.WaitOne(timeoutmilliseconds, true);
+            bool success = result.AsyncWaitHandle.WaitOne(timeoutmilliseconds, true) && s.Connected;
             s.Close();
            
             return success;
