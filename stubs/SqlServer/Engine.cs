@@ -1,6 +1,8 @@
 // Part of the SQL Server stand-in (see Program.cs): runs T-SQL on SQLite.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
@@ -17,6 +19,16 @@ namespace SqlServerStandIn
         static readonly RegexOptions s_Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         static readonly Regex s_NoOp = new Regex(@"^set\s", s_Options);
         static readonly Regex s_CreateDatabase = new Regex(@"^create\s+database\s+\[?(?<name>[^\]\s;]+)\]?$", s_Options);
+        /// <summary>A parameter, a quoted string, a bracketed name or a plain word.</summary>
+        const string Value = @"(@\w+|'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|\w+)";
+        static readonly Regex s_Kill = new Regex(@"^kill\s+(?<spid>\d+)$", s_Options);
+        static readonly Regex s_DbOption = new Regex(@"^exec(ute)?\s+sp_dboption\s+(?<db>" + Value + @")\s*,\s*'offline'\s*,\s*'(?<value>true|false)'$", s_Options);
+        static readonly Regex s_Detach = new Regex(@"^exec(ute)?\s+sp_detach_db\s+(@dbname\s*=\s*)?(?<db>" + Value + ")$", s_Options);
+        static readonly Regex s_Backup = new Regex(@"^backup\s+database\s+(?<db>" + Value + @")\s+to\s+disk\s*=\s*(?<file>" + Value + @")\s+with\s+init(\s*,\s*mediapassword\s*=\s*(?<password>" + Value + "))?$", s_Options);
+        static readonly Regex s_Restore = new Regex(@"^restore\s+database\s+(?<db>" + Value + @")\s+from\s+disk\s*=\s*(?<file>" + Value + @")\s+with\s+replace(\s*,\s*mediapassword\s*=\s*(?<password>" + Value + "))?$", s_Options);
+        static readonly Regex s_CreateUser = new Regex(@"^create\s+user\s+(?<user>" + Value + @")\s+for\s+login\s+(?<login>" + Value + ")$", s_Options);
+        static readonly Regex s_DropUser = new Regex(@"^drop\s+user\s+(?<user>" + Value + ")$", s_Options);
+        const string BackupMagic = "VALROVIO SQL SERVER STAND-IN BACKUP";
 
         Session m_Session;
         TdsWriter m_Writer;
@@ -47,11 +59,135 @@ namespace SqlServerStandIn
             return true;
         }
 
-        /// <summary>A stored procedure called by name.</summary>
+        /// <summary>A stored procedure called by name: sp_addrolemember.</summary>
         public bool CallProcedure(string name, Dictionary<string, object> parameters)
         {
-            Fail("Could not find stored procedure '" + name + "'.");
-            return false;
+            try
+            {
+                if (!name.Equals("sp_addrolemember", StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
+                }
+                string member = Resolve("@membername", parameters);
+                string role = Resolve("@rolename", parameters);
+                if (!UserExists(member))
+                {
+                    throw new InvalidOperationException("User or role '" + member + "' does not exist in this database.");
+                }
+                Server.Run(m_Session.Connection, "INSERT INTO sysrolemembers (role, member) SELECT @role, @member WHERE NOT EXISTS "
+                    + "(SELECT 1 FROM sysrolemembers WHERE role = @role AND member = @member)", Values("@role", role, "@member", member));
+                Done(0, false, false);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Fail(ex.Message);
+                return false;
+            }
+        }
+
+        static Dictionary<string, object> Values(params object[] pairs)
+        {
+            Dictionary<string, object> values = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                values[(string)pairs[i]] = pairs[i + 1];
+            }
+            return values;
+        }
+
+        /// <summary>The text of a parameter, a quoted string or a bracketed name.</summary>
+        static string Resolve(string token, Dictionary<string, object> parameters)
+        {
+            if (token.StartsWith("@"))
+            {
+                object value;
+                if (!parameters.TryGetValue(token, out value))
+                {
+                    throw new InvalidOperationException("Must declare the scalar variable \"" + token + "\".");
+                }
+                return Convert.ToString(value);
+            }
+            if (token.StartsWith("'"))
+            {
+                return token.Substring(1, token.Length - 2).Replace("''", "'");
+            }
+            if (token.StartsWith("["))
+            {
+                return token.Substring(1, token.Length - 2).Replace("]]", "]");
+            }
+            return token;
+        }
+
+        DatabaseInfo FindDatabase(string token, Dictionary<string, object> parameters)
+        {
+            string name = Resolve(token, parameters);
+            DatabaseInfo database = m_Session.Server.FindDatabase(name);
+            if (database == null)
+            {
+                throw new InvalidOperationException("Database '" + name + "' does not exist.");
+            }
+            return database;
+        }
+
+        /// <summary>Users and role members are kept in tables of the session's database.</summary>
+        bool UserExists(string user)
+        {
+            Server.Run(m_Session.Connection, "CREATE TABLE IF NOT EXISTS sysusers (name nvarchar, login nvarchar)", null);
+            Server.Run(m_Session.Connection, "CREATE TABLE IF NOT EXISTS sysrolemembers (role nvarchar, member nvarchar)", null);
+            using (SqliteCommand command = m_Session.Connection.CreateCommand())
+            {
+                command.CommandText = "SELECT COUNT(*) FROM sysusers WHERE name = @name COLLATE NOCASE";
+                command.Parameters.AddWithValue("@name", user);
+                return Convert.ToInt32(command.ExecuteScalar()) > 0;
+            }
+        }
+
+        static string PasswordHash(string password)
+        {
+            if (string.IsNullOrEmpty(password))
+            {
+                return string.Empty;
+            }
+            using (SHA256 sha = SHA256.Create())
+            {
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password)));
+            }
+        }
+
+        /// <summary>A backup file: a line that marks it, a line with the media password's hash, then the database file.</summary>
+        void Backup(DatabaseInfo database, string file, string password)
+        {
+            byte[] header = Encoding.UTF8.GetBytes(BackupMagic + "\n" + PasswordHash(password) + "\n");
+            using (FileStream source = new FileStream(database.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream target = new FileStream(file, FileMode.Create, FileAccess.Write))
+            {
+                target.Write(header, 0, header.Length);
+                source.CopyTo(target);
+            }
+        }
+
+        void Restore(string name, string file, string password)
+        {
+            if (!File.Exists(file))
+            {
+                throw new InvalidOperationException("Cannot open backup device '" + file + "'. Operating system error 2(The system cannot find the file specified.).");
+            }
+            byte[] data = File.ReadAllBytes(file);
+            int first = Array.IndexOf(data, (byte)'\n');
+            int second = first < 0 ? -1 : Array.IndexOf(data, (byte)'\n', first + 1);
+            if (second < 0 || Encoding.UTF8.GetString(data, 0, first) != BackupMagic)
+            {
+                throw new InvalidOperationException("The media family on device '" + file + "' is incorrectly formed.");
+            }
+            string stored = Encoding.UTF8.GetString(data, first + 1, second - first - 1);
+            if (stored.Length > 0 && stored != PasswordHash(password))
+            {
+                throw new InvalidOperationException("The media family on device '" + file + "' was created using a password; the password given is wrong or missing.");
+            }
+            byte[] database = new byte[data.Length - second - 1];
+            Array.Copy(data, second + 1, database, 0, database.Length);
+            m_Session.Server.Restore(name, database, m_Session.Spid);
         }
 
         void Fail(string message)
@@ -77,6 +213,54 @@ namespace SqlServerStandIn
                 m_Session.Server.CreateDatabase(match.Groups["name"].Value);
                 Done(0, false, false);
             }
+            else if ((match = s_Kill.Match(statement)).Success)
+            {
+                m_Session.Server.Kill(int.Parse(match.Groups["spid"].Value), m_Session.Spid);
+                Done(0, false, false);
+            }
+            else if ((match = s_DbOption.Match(statement)).Success)
+            {
+                m_Session.Server.SetOffline(FindDatabase(match.Groups["db"].Value, parameters), match.Groups["value"].Value.Equals("true", StringComparison.OrdinalIgnoreCase));
+                Done(0, false, false);
+            }
+            else if ((match = s_Detach.Match(statement)).Success)
+            {
+                m_Session.Server.Detach(FindDatabase(match.Groups["db"].Value, parameters), m_Session.Spid);
+                Done(0, false, false);
+            }
+            else if ((match = s_Backup.Match(statement)).Success)
+            {
+                Backup(FindDatabase(match.Groups["db"].Value, parameters), Resolve(match.Groups["file"].Value, parameters),
+                    match.Groups["password"].Success ? Resolve(match.Groups["password"].Value, parameters) : null);
+                Done(0, false, false);
+            }
+            else if ((match = s_Restore.Match(statement)).Success)
+            {
+                Restore(Resolve(match.Groups["db"].Value, parameters), Resolve(match.Groups["file"].Value, parameters),
+                    match.Groups["password"].Success ? Resolve(match.Groups["password"].Value, parameters) : null);
+                Done(0, false, false);
+            }
+            else if ((match = s_CreateUser.Match(statement)).Success)
+            {
+                string user = Resolve(match.Groups["user"].Value, parameters);
+                if (UserExists(user))
+                {
+                    throw new InvalidOperationException("User, group, or role '" + user + "' already exists in the current database.");
+                }
+                Server.Run(m_Session.Connection, "INSERT INTO sysusers (name, login) VALUES (@name, @login)", Values("@name", user, "@login", Resolve(match.Groups["login"].Value, parameters)));
+                Done(0, false, false);
+            }
+            else if ((match = s_DropUser.Match(statement)).Success)
+            {
+                string user = Resolve(match.Groups["user"].Value, parameters);
+                if (!UserExists(user))
+                {
+                    throw new InvalidOperationException("Cannot drop the user '" + user + "', because it does not exist or you do not have permission.");
+                }
+                Server.Run(m_Session.Connection, "DELETE FROM sysusers WHERE name = @name COLLATE NOCASE", Values("@name", user));
+                Server.Run(m_Session.Connection, "DELETE FROM sysrolemembers WHERE member = @name COLLATE NOCASE", Values("@name", user));
+                Done(0, false, false);
+            }
             else
             {
                 Query(Translate(statement), parameters);
@@ -88,7 +272,7 @@ namespace SqlServerStandIn
         {
             sql = Regex.Replace(sql, @"@@identity", "last_insert_rowid()", s_Options);
             sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')", s_Options);
-            sql = Regex.Replace(sql, @"\bdb_name\s*\(\s*(\w+)\s*\)", "(SELECT name FROM master.sysdatabases WHERE dbid = $1)", s_Options);
+            sql = Regex.Replace(sql, @"\bdb_name\s*\(\s*(\w+)\s*\)", "(SELECT named_name FROM master.sysdatabasenames WHERE named_dbid = $1)", s_Options);
             sql = Regex.Replace(sql, @"(\[dbo\]|\bdbo)\s*\.\s*", string.Empty, s_Options);
             sql = Regex.Replace(sql, @"\b(big)?int\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?(\s+primary\s+key)?", "INTEGER PRIMARY KEY AUTOINCREMENT", s_Options);
             sql = Regex.Replace(sql, @"\(\s*max\s*\)", string.Empty, s_Options);

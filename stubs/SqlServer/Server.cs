@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Mono.Data.Sqlite;
 
@@ -29,14 +30,22 @@ namespace SqlServerStandIn
         static readonly string[] s_SystemDatabases = { "master", "tempdb", "model", "msdb" };
 
         TcpListener m_Listener;
+        UdpClient m_Browser;
         string m_DataFolder;
+        string m_Instance;
         SqliteConnection m_Master;
         Dictionary<int, Session> m_Sessions = new Dictionary<int, Session>();
         int m_NextSpid = 51;
         object m_Lock = new object();
 
         public Server(int port, string dataFolder)
+            : this(port, dataFolder, "SQLEXPRESS")
         {
+        }
+
+        public Server(int port, string dataFolder, string instance)
+        {
+            m_Instance = instance;
             m_DataFolder = Path.GetFullPath(dataFolder);
             m_Listener = new TcpListener(IPAddress.Loopback, port);
         }
@@ -63,6 +72,8 @@ namespace SqlServerStandIn
             Run(m_Master, "CREATE TABLE IF NOT EXISTS sysdatabases (name nvarchar, dbid int, filename nvarchar, offline bit)", null);
             Run(m_Master, "CREATE TABLE IF NOT EXISTS sysprocesses (spid int, dbid int)", null);
             Run(m_Master, "DELETE FROM sysprocesses", null);
+            // db_name(dbid) reads this view, whose column names cannot hide the caller's dbid.
+            Run(m_Master, "CREATE VIEW IF NOT EXISTS sysdatabasenames AS SELECT dbid AS named_dbid, name AS named_name FROM sysdatabases", null);
             foreach (string name in s_SystemDatabases)
             {
                 if (FindDatabase(name) == null)
@@ -74,11 +85,64 @@ namespace SqlServerStandIn
             Thread accept = new Thread(AcceptLoop);
             accept.IsBackground = true;
             accept.Start();
+            StartBrowser();
+        }
+
+        /// <summary>
+        /// Answers the SQL Server Browser's instance query (UDP 1434 on 127.0.0.1) with this
+        /// instance's name and TCP port, so that 127.0.0.1\INSTANCE connects. Another program
+        /// holding the port leaves named instances unanswered.
+        /// </summary>
+        void StartBrowser()
+        {
+            try
+            {
+                m_Browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+            }
+            catch (SocketException ex)
+            {
+                Console.Error.WriteLine("SQL Server stand-in: no instance lookups, UDP 1434 is taken (" + ex.Message + ")");
+                return;
+            }
+            Thread browser = new Thread(() =>
+            {
+                while (true)
+                {
+                    IPEndPoint client = new IPEndPoint(IPAddress.Any, 0);
+                    byte[] request;
+                    try
+                    {
+                        request = m_Browser.Receive(ref client);
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    string asked = request.Length > 1 ? Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0') : string.Empty;
+                    if ((request[0] == 0x04 && !asked.Equals(m_Instance, StringComparison.OrdinalIgnoreCase)) || (request[0] != 0x02 && request[0] != 0x03 && request[0] != 0x04))
+                    {
+                        continue;
+                    }
+                    byte[] text = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName + ";InstanceName;" + m_Instance + ";IsClustered;No;Version;11.0.3000.0;tcp;" + Port + ";;");
+                    byte[] answer = new byte[text.Length + 3];
+                    answer[0] = 0x05;
+                    answer[1] = (byte)text.Length;
+                    answer[2] = (byte)(text.Length >> 8);
+                    Array.Copy(text, 0, answer, 3, text.Length);
+                    m_Browser.Send(answer, answer.Length, client);
+                }
+            });
+            browser.IsBackground = true;
+            browser.Start();
         }
 
         public void Stop()
         {
             m_Listener.Stop();
+            if (m_Browser != null)
+            {
+                m_Browser.Close();
+            }
             List<Session> sessions;
             lock (m_Lock)
             {
@@ -193,6 +257,76 @@ namespace SqlServerStandIn
                     Values("@name", name, "@file", file));
                 return FindDatabase(name);
             }
+        }
+
+        /// <summary>Sets or clears a database's offline flag.</summary>
+        public void SetOffline(DatabaseInfo database, bool offline)
+        {
+            lock (m_Lock)
+            {
+                Run(m_Master, "UPDATE sysdatabases SET offline = @offline WHERE dbid = @dbid", Values("@offline", offline, "@dbid", database.Id));
+            }
+        }
+
+        /// <summary>Takes a database out of sysdatabases and leaves its files.</summary>
+        public void Detach(DatabaseInfo database, int bySpid)
+        {
+            lock (m_Lock)
+            {
+                RefuseWhileInUse(database, bySpid, "detach");
+                Run(m_Master, "DELETE FROM sysdatabases WHERE dbid = @dbid", Values("@dbid", database.Id));
+            }
+        }
+
+        /// <summary>Writes a database file's bytes under a name, over the database of that name or as a new one.</summary>
+        public void Restore(string name, byte[] data, int bySpid)
+        {
+            lock (m_Lock)
+            {
+                DatabaseInfo database = FindDatabase(name);
+                if (database != null)
+                {
+                    RefuseWhileInUse(database, bySpid, "restore");
+                }
+                else
+                {
+                    database = CreateDatabase(name);
+                }
+                File.WriteAllBytes(database.FileName, data);
+            }
+        }
+
+        void RefuseWhileInUse(DatabaseInfo database, int bySpid, string action)
+        {
+            if (Array.IndexOf(s_SystemDatabases, database.Name.ToLowerInvariant()) >= 0)
+            {
+                throw new InvalidOperationException("Cannot " + action + " the " + database.Name + " database.");
+            }
+            foreach (KeyValuePair<int, Session> session in m_Sessions)
+            {
+                if (session.Key != bySpid && session.Value.Database != null && session.Value.Database.Id == database.Id)
+                {
+                    throw new InvalidOperationException("Cannot " + action + " the database '" + database.Name + "' because it is currently in use.");
+                }
+            }
+        }
+
+        /// <summary>Ends another live session: its socket is closed.</summary>
+        public void Kill(int spid, int bySpid)
+        {
+            Session session;
+            lock (m_Lock)
+            {
+                if (spid == bySpid)
+                {
+                    throw new InvalidOperationException("Cannot use KILL to kill your own process.");
+                }
+                if (!m_Sessions.TryGetValue(spid, out session))
+                {
+                    throw new InvalidOperationException("Process ID " + spid + " is not an active process ID.");
+                }
+            }
+            session.Close();
         }
 
         /// <summary>Gives a logged-in session its spid and lists it in sysprocesses.</summary>

@@ -23,7 +23,7 @@ namespace Valrovio.Framework.Tests
 
         public string ConnectionString(string database)
         {
-            return "Data Source=" + Address + ";Initial Catalog=" + database + ";User ID=app;Password=secret;Connect Timeout=5";
+            return "Data Source=" + Address + ";Initial Catalog=" + database + ";User ID=app;Password=secret;Connect Timeout=5;Pooling=false";
         }
 
         /// <summary>Makes a database of its own for a test, with the configuration table and a table of items.</summary>
