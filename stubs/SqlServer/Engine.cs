@@ -75,7 +75,7 @@ namespace SqlServerStandIn
                     throw new InvalidOperationException("User or role '" + member + "' does not exist in this database.");
                 }
                 Server.Run(m_Session.Connection, "INSERT INTO sysrolemembers (role, member) SELECT @role, @member WHERE NOT EXISTS "
-                    + "(SELECT 1 FROM sysrolemembers WHERE role = @role AND member = @member)", Values("@role", role, "@member", member));
+                    + "(SELECT 1 FROM sysrolemembers WHERE role = @role AND member = @member)", Server.Values("@role", role, "@member", member));
                 Done(0, false, false);
                 return true;
             }
@@ -84,16 +84,6 @@ namespace SqlServerStandIn
                 Fail(ex.Message);
                 return false;
             }
-        }
-
-        static Dictionary<string, object> Values(params object[] pairs)
-        {
-            Dictionary<string, object> values = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                values[(string)pairs[i]] = pairs[i + 1];
-            }
-            return values;
         }
 
         /// <summary>The text of a parameter, a quoted string or a bracketed name.</summary>
@@ -247,7 +237,7 @@ namespace SqlServerStandIn
                 {
                     throw new InvalidOperationException("User, group, or role '" + user + "' already exists in the current database.");
                 }
-                Server.Run(m_Session.Connection, "INSERT INTO sysusers (name, login) VALUES (@name, @login)", Values("@name", user, "@login", Resolve(match.Groups["login"].Value, parameters)));
+                Server.Run(m_Session.Connection, "INSERT INTO sysusers (name, login) VALUES (@name, @login)", Server.Values("@name", user, "@login", Resolve(match.Groups["login"].Value, parameters)));
                 Done(0, false, false);
             }
             else if ((match = s_DropUser.Match(statement)).Success)
@@ -257,8 +247,8 @@ namespace SqlServerStandIn
                 {
                     throw new InvalidOperationException("Cannot drop the user '" + user + "', because it does not exist or you do not have permission.");
                 }
-                Server.Run(m_Session.Connection, "DELETE FROM sysusers WHERE name = @name COLLATE NOCASE", Values("@name", user));
-                Server.Run(m_Session.Connection, "DELETE FROM sysrolemembers WHERE member = @name COLLATE NOCASE", Values("@name", user));
+                Server.Run(m_Session.Connection, "DELETE FROM sysusers WHERE name = @name COLLATE NOCASE", Server.Values("@name", user));
+                Server.Run(m_Session.Connection, "DELETE FROM sysrolemembers WHERE member = @name COLLATE NOCASE", Server.Values("@name", user));
                 Done(0, false, false);
             }
             else

@@ -203,7 +203,8 @@ namespace SqlServerStandIn
             }
         }
 
-        static Dictionary<string, object> Values(params object[] pairs)
+        /// <summary>Parameters for Run, given as name, value, name, value...</summary>
+        public static Dictionary<string, object> Values(params object[] pairs)
         {
             Dictionary<string, object> values = new Dictionary<string, object>();
             for (int i = 0; i < pairs.Length; i += 2)

@@ -262,7 +262,7 @@ namespace SqlServerStandIn
         public void UseDatabase(DatabaseInfo database)
         {
             SqliteConnection connection = Server.Open(database.FileName);
-            Server.Run(connection, "ATTACH DATABASE @file AS master", new Dictionary<string, object> { { "@file", m_Server.MasterFile } });
+            Server.Run(connection, "ATTACH DATABASE @file AS master", Server.Values("@file", m_Server.MasterFile));
             if (m_Connection != null)
             {
                 m_Connection.Close();
