@@ -5,15 +5,16 @@ using System.Text;
 namespace Valrovio.Framework.Encryption
 {
     /// <summary>
-    /// Triple DES encryption of text, as used for registration keys. The key must be 16 or 24
-    /// bytes; only the first 8 bytes of the IV are used.
+    /// Triple DES encryption of text, as used for registration keys. The Triple DES key is the
+    /// MD5 hash of the given key, which may be of any length; only the first 8 bytes of the IV
+    /// are used.
     /// </summary>
     public class TripleDESEncryption
     {
         /// <summary>
         /// Encrypts UTF-8 text with Triple DES (CBC, PKCS7 padding).
         /// </summary>
-        /// <param name="key">Triple DES key.</param>
+        /// <param name="key">Key code; its MD5 hash is the Triple DES key.</param>
         /// <param name="iv">Initialization vector; its first 8 bytes are used.</param>
         /// <param name="data">Text to encrypt.</param>
         /// <returns>The encrypted bytes.</returns>
@@ -37,7 +38,7 @@ namespace Valrovio.Framework.Encryption
         /// throws: on the padding, or on the text, which must be valid UTF-8.
         /// </summary>
         /// <param name="data">Encrypted bytes.</param>
-        /// <param name="key">Triple DES key.</param>
+        /// <param name="key">Key code; its MD5 hash is the Triple DES key.</param>
         /// <param name="iv">Initialization vector; its first 8 bytes are used.</param>
         /// <returns>The decrypted text.</returns>
         public static string DecryptDataFromByte(byte[] data, byte[] key, byte[] iv)
@@ -55,7 +56,7 @@ namespace Valrovio.Framework.Encryption
             TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
             tdes.Mode = CipherMode.CBC;
             tdes.Padding = PaddingMode.PKCS7;
-            tdes.Key = key;
+            tdes.Key = MD5.Create().ComputeHash(key);
             byte[] iv8 = new byte[8];
             System.Array.Copy(iv, iv8, 8);
             tdes.IV = iv8;

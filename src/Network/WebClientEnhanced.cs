@@ -5,7 +5,7 @@ namespace Valrovio.Framework.Network
 {
     public class WebClientEnhanced : WebClient
     {
-        private int timeout;
+        private int timeout = 100000;
 
         protected override WebRequest GetWebRequest(Uri address)
         {

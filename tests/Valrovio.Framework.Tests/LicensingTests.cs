@@ -90,6 +90,13 @@ namespace Valrovio.Framework.Tests
             Assert.ThrowsAny<Exception>(() => new Registration(KeyCode, ""));
             Assert.False(new Registration(KeyCode).IsValid());
             Assert.ThrowsAny<Exception>(() => new Registration(KeyCode).GetUniqueId());
+
+            // LicenseManager documents key codes of 8 to 16 bytes.
+            byte[] shortKeyCode = { 0x21, 0x43, 0x65, 0x87, 0xA9, 0xCB, 0xED, 0x0F };
+            byte[] otherShortKeyCode = { 0x12, 0x34, 0x56, 0x78, 0x9A, 0xBC, 0xDE, 0xF0 };
+            string shortKey = new Registration(shortKeyCode).CreateKey(DateTime.Today.AddDays(10), 2);
+            Assert.Equal(2, new Registration(shortKeyCode, shortKey).GetNumberofLicenses());
+            Assert.ThrowsAny<Exception>(() => new Registration(otherShortKeyCode, shortKey));
         }
 
         [Fact]

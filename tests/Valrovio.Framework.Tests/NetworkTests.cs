@@ -92,6 +92,29 @@ namespace Valrovio.Framework.Tests
         }
 
         [Fact]
+        public void WebClientEnhanced_WithoutTimeout_ReadsAPromptAnswer()
+        {
+            string url;
+            HttpListener listener = Listen(out url);
+            Task server = Task.Run(() =>
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body = System.Text.Encoding.UTF8.GetBytes("prompt");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                Assert.Equal("prompt", new WebClientEnhanced().DownloadString(url));
+            }
+            finally
+            {
+                listener.Close();
+                try { server.Wait(); } catch (AggregateException) { }
+            }
+        }
+
+        [Fact]
         public void ReportWeb_PostsTheCallersAndTheMachinesValues()
         {
             foreach (bool withVersion in new[] { false, true })

@@ -69,6 +69,16 @@ namespace Valrovio.Framework.Tests
             Assert.Equal(new DateTime(2024, 1, 15, 23, 0, 0), WindowsTimeZones.UTCtoLocal(new DateTime(2024, 1, 15, 12, 0, 0), South));
             Assert.Equal(TimeSpan.FromHours(11), WindowsTimeZones.GetUTCOffsetByLocal(new DateTime(2024, 1, 15), South));
             Assert.Equal(TimeSpan.FromHours(10), WindowsTimeZones.GetUTCOffsetByLocal(new DateTime(2024, 7, 1), South));
+
+            // -04:00, daylight from the first Sunday of October to the fourth Sunday of March, both at 00:00;
+            // in 2021 daylight time ends at 00:00 local daylight time on 28 March, that is 03:00 UTC.
+            TimeZoneItem westSouth = Zone("WestSouth", -4, Floating(10, 1, 0), Floating(3, 4, 0));
+            Assert.Equal(TimeSpan.FromHours(-3), WindowsTimeZones.GetUTCOffset(new DateTime(2021, 3, 27, 23, 0, 0), westSouth));
+            Assert.Equal(TimeSpan.FromHours(-3), WindowsTimeZones.GetUTCOffset(new DateTime(2021, 3, 28, 0, 0, 0), westSouth));
+            Assert.Equal(TimeSpan.FromHours(-3), WindowsTimeZones.GetUTCOffset(new DateTime(2021, 3, 28, 2, 45, 0), westSouth));
+            Assert.Equal(new DateTime(2021, 3, 27, 22, 45, 0), WindowsTimeZones.UTCtoLocal(new DateTime(2021, 3, 28, 1, 45, 0), westSouth));
+            Assert.Equal(TimeSpan.FromHours(-4), WindowsTimeZones.GetUTCOffset(new DateTime(2021, 3, 28, 3, 0, 0), westSouth));
+            Assert.Equal(TimeSpan.FromHours(-4), WindowsTimeZones.GetUTCOffset(new DateTime(2021, 3, 28, 5, 0, 0), westSouth));
         }
 
         [Fact]

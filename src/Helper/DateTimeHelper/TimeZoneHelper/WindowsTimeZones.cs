@@ -263,6 +263,10 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                 {
                     if (dateutc > utcdatewithoutdaylightsavings)
                     {
+                        if (utcdatewithdaylightsavings < enddaylightsavingstime)
+                        {
+                            return timespanwithstavingsdaylight;
+                        }
                         return timespanwithoutdaylightsavings;
                     }
                     if (utcdatewithoutdaylightsavings >= startdaylightsavingstime)
