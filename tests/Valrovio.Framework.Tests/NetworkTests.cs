@@ -67,45 +67,30 @@ namespace Valrovio.Framework.Tests
         }
 
         [Fact]
-        public void WebClientEnhanced_TimesOutOnALateAnswer()
+        public void WebClientEnhanced_ReadsAPromptAnswerAndTimesOutOnALateOne()
         {
             string url;
             HttpListener listener = Listen(out url);
             Task server = Task.Run(() =>
             {
-                HttpListenerContext context = listener.GetContext();
+                HttpListenerContext prompt = listener.GetContext();
+                byte[] body = System.Text.Encoding.UTF8.GetBytes("prompt");
+                prompt.Response.OutputStream.Write(body, 0, body.Length);
+                prompt.Response.Close();
+
+                HttpListenerContext late = listener.GetContext();
                 Thread.Sleep(3000);
-                try { context.Response.Close(); } catch (Exception) { }
+                try { late.Response.Close(); } catch (Exception) { }
             });
             try
             {
+                // Without Timeout set, WebClient's default applies.
+                Assert.Equal("prompt", new WebClientEnhanced().DownloadString(url));
+
                 WebClientEnhanced client = new WebClientEnhanced();
                 client.Timeout = 500;
                 WebException error = Assert.Throws<WebException>(() => client.DownloadString(url));
                 Assert.Equal(WebExceptionStatus.Timeout, error.Status);
-            }
-            finally
-            {
-                server.Wait();
-                listener.Close();
-            }
-        }
-
-        [Fact]
-        public void WebClientEnhanced_WithoutTimeout_ReadsAPromptAnswer()
-        {
-            string url;
-            HttpListener listener = Listen(out url);
-            Task server = Task.Run(() =>
-            {
-                HttpListenerContext context = listener.GetContext();
-                byte[] body = System.Text.Encoding.UTF8.GetBytes("prompt");
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
-            try
-            {
-                Assert.Equal("prompt", new WebClientEnhanced().DownloadString(url));
             }
             finally
             {
