@@ -17,11 +17,12 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "BACKUP DATABASE @database TO DISK = @backupFile WITH INIT";
                 cmd.Parameters.AddWithValue("@database", DatabaseToBackup);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -46,12 +47,13 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "BACKUP DATABASE @database TO DISK = @backupFile WITH INIT, MEDIAPASSWORD = @mediaPassword";
                 cmd.Parameters.AddWithValue("@database", DatabaseToBackup);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Parameters.AddWithValue("@mediaPassword", MediaPassword ?? string.Empty);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -75,11 +77,12 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "BACKUP DATABASE @database TO DISK = @backupFile WITH INIT";
                 cmd.Parameters.AddWithValue("@database", DatabaseToBackup);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

@@ -30,7 +30,10 @@ namespace Valrovio.Framework.Database
                 // The header uses Caption, not ColumnName. Captions default to the column name
                 // unless one was set.
                 StreamWriter.Write(TargetColumn.Caption);
-                StreamWriter.Write(DelimeterCharacter);
+                if (DataTable.Columns.IndexOf(TargetColumn) < DataTable.Columns.Count - 1)
+                {
+                    StreamWriter.Write(DelimeterCharacter);
+                }
             }
             StreamWriter.Write("\r\n");
 
@@ -53,9 +56,8 @@ namespace Valrovio.Framework.Database
                         StreamWriter.Write(QualifierCharacter);
                     }
 
-                    // IndexOf is always less than Count for a column of this table, so every
-                    // field, including the last, is followed by the delimiter.
-                    if (DataTable.Columns.IndexOf(TargetColumn) < DataTable.Columns.Count)
+                    // The delimiter goes only between fields, not after the last one.
+                    if (DataTable.Columns.IndexOf(TargetColumn) < DataTable.Columns.Count - 1)
                     {
                         StreamWriter.Write(DelimeterCharacter);
                     }
@@ -82,39 +84,45 @@ namespace Valrovio.Framework.Database
             // Only the named columns are exported, in the order given. An unknown name throws
             // because Columns[name] returns null.
             StreamWriter sw = File.CreateText(FilePath);
-            k = 0;
-            foreach (string ColumnName in Columns)
+            try
             {
-                sw.Write(DataTable.Columns[ColumnName].Caption);
-                // Here the delimiter goes only between fields. With 3 columns, k takes the values
-                // 0 and 1 before a delimiter is written, and no delimiter follows k = 2.
-                if (k < Columns.Length - 1)
-                {
-                    sw.Write(DelimeterCharacter);
-                }
-                k += 1;
-            }
-            sw.Write("\r\n");
-
-            foreach (DataRow tempLoopVar_dr in DataTable.Rows)
-            {
-                dr = tempLoopVar_dr;
                 k = 0;
                 foreach (string ColumnName in Columns)
                 {
-                    // Values are written with no qualifier, and DBNull is written as an empty
-                    // string.
-                    sw.Write(dr[ColumnName]);
+                    sw.Write(DataTable.Columns[ColumnName].Caption);
+                    // Here the delimiter goes only between fields. With 3 columns, k takes the values
+                    // 0 and 1 before a delimiter is written, and no delimiter follows k = 2.
                     if (k < Columns.Length - 1)
                     {
                         sw.Write(DelimeterCharacter);
                     }
-
                     k += 1;
                 }
                 sw.Write("\r\n");
+
+                foreach (DataRow tempLoopVar_dr in DataTable.Rows)
+                {
+                    dr = tempLoopVar_dr;
+                    k = 0;
+                    foreach (string ColumnName in Columns)
+                    {
+                        // Values are written with no qualifier, and DBNull is written as an empty
+                        // string.
+                        sw.Write(dr[ColumnName]);
+                        if (k < Columns.Length - 1)
+                        {
+                            sw.Write(DelimeterCharacter);
+                        }
+
+                        k += 1;
+                    }
+                    sw.Write("\r\n");
+                }
             }
-            sw.Close();
+            finally
+            {
+                sw.Close();
+            }
         }
 
         #endregion
@@ -168,7 +176,10 @@ namespace Valrovio.Framework.Database
             foreach (DataColumn targetColumn in DataTable.Columns)
             {
                 sb.Append(targetColumn.Caption);
-                sb.Append(DelimeterCharacter);
+                if (DataTable.Columns.IndexOf(targetColumn) < DataTable.Columns.Count - 1)
+                {
+                    sb.Append(DelimeterCharacter);
+                }
             }
             sb.Append("\r\n");
 
@@ -178,9 +189,8 @@ namespace Valrovio.Framework.Database
                 foreach (DataColumn targetColumn in targetRow.Table.Columns)
                 {
                     sb.Append(targetRow[targetColumn]);
-                    // As in the file export, this condition is always true, so each row ends with
-                    // a trailing delimiter.
-                    if (DataTable.Columns.IndexOf(targetColumn) < DataTable.Columns.Count)
+                    // As in the file export, no delimiter follows the last field.
+                    if (DataTable.Columns.IndexOf(targetColumn) < DataTable.Columns.Count - 1)
                     {
                         sb.Append(DelimeterCharacter);
                     }

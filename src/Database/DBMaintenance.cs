@@ -56,8 +56,8 @@ namespace Valrovio.Framework.Database
                 cmd1.Connection = conn;
                 // This reads sysprocesses, so the login needs permission to see other sessions.
                 // The name is passed as a parameter. A null name becomes an empty string, which
-                // matches no database.
-                cmd1.CommandText = "select spid from sysprocesses where db_name(dbid) = @dbname";
+                // matches no database. This method's own session cannot be killed, so it is left out.
+                cmd1.CommandText = "select spid from sysprocesses where db_name(dbid) = @dbname and spid <> @@SPID";
                 cmd1.Parameters.AddWithValue("@dbname", strDatabasename ?? string.Empty);
                 
 

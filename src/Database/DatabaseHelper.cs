@@ -230,7 +230,7 @@ namespace Valrovio.Framework.Database
       ReopenConnectionIfClosed();
 
       string[] arrayAdhoc;
-      Regex reg = new Regex("^GO", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+      Regex reg = new Regex(@"^GO\b", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
       arrayAdhoc = reg.Split(strSql);
       SqlCommand sqlCommand = new SqlCommand();
@@ -255,7 +255,7 @@ namespace Valrovio.Framework.Database
     {
       ReopenConnectionIfClosed();
       string[] arrayAdhoc;
-      Regex reg = new Regex("^GO", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+      Regex reg = new Regex(@"^GO\b", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
       arrayAdhoc = reg.Split(strSql);
       SqlCommand sqlCommand = new SqlCommand();
@@ -310,21 +310,22 @@ namespace Valrovio.Framework.Database
     {
       try
       {
-        ServiceController service = new ServiceController(strServiceName, System.Environment.MachineName);
-
-        if (service.Status != ServiceControllerStatus.Running)
+        using (ServiceController service = new ServiceController(strServiceName, System.Environment.MachineName))
         {
-          if (service.Status == ServiceControllerStatus.Stopped)
+          if (service.Status != ServiceControllerStatus.Running)
           {
-            service.Start();
-          }
-          else if (service.Status == ServiceControllerStatus.Paused)
-          {
-            service.Continue();
-          }
+            if (service.Status == ServiceControllerStatus.Stopped)
+            {
+              service.Start();
+            }
+            else if (service.Status == ServiceControllerStatus.Paused)
+            {
+              service.Continue();
+            }
 
-          service.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 80, 0));
-          return true;
+            service.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 80, 0));
+            return true;
+          }
         }
       }
       catch (Exception)

@@ -37,7 +37,7 @@ namespace Valrovio.Framework.Database
         #region "Helpers Sql Conn String "
         public static string SqlConnectionString(string ServerName, string Port, int Timeout, string InstanceName, string Database, string User, string Password)
         {
-            return SqlConnectionString(ServerName, Port, Timeout, InstanceName, Database, User, Password, "DBMSSOCN", true, true);
+            return SqlConnectionString(ServerName, Port, Timeout, InstanceName, Database, User, Password, "DBMSSOCN", false, true);
 
         }
 
@@ -48,7 +48,7 @@ namespace Valrovio.Framework.Database
         }
         public static string SqlConnectionString(string ServerName, string Port, int Timeout, string InstanceName, string Database, string User, string Password, bool Encrypt , bool Pooling)
         {
-            return SqlConnectionString(ServerName, Port, Timeout, InstanceName, Database, User, Password, "DBMSSOCN", true, Encrypt, Pooling);
+            return SqlConnectionString(ServerName, Port, Timeout, InstanceName, Database, User, Password, "DBMSSOCN", false, Encrypt, Pooling);
 
         }
         public static string SqlConnectionString(string ServerName, string Port, int Timeout, string InstanceName, string Database, string User, string Password, string NetworkLibrary, bool TrustServerCertificate, bool Encrypt, bool Pooling)
@@ -139,6 +139,11 @@ namespace Valrovio.Framework.Database
                 catch (Exception ex)
                 {
                     throw ex;
+                }
+                finally
+                {
+                    cn.Close();
+                    cn.Dispose();
                 }
                 return 0;
             }
@@ -655,10 +660,10 @@ namespace Valrovio.Framework.Database
             string fieldNames = string.Join(",", sqlNames.ToArray());
             string fieldValues = string.Join(",", sqlValues.ToArray());
 
-            //  INSERT INTO Test (ColA, ColB, ColC) VALUES(@ColA,@ColB,@ColC) ; SELECT @@IDENTITY AS NewID; 
+            //  INSERT INTO Test (ColA, ColB, ColC) VALUES(@ColA,@ColB,@ColC) ; SELECT SCOPE_IDENTITY() AS NewID; 
             try
             {
-                InsertCommand = new SqlCommand(String.Format("SET NOCOUNT ON;INSERT INTO {0} ({1}) VALUES ({2}); SELECT @@IDENTITY AS NewID;", Table, fieldNames, fieldValues), cn);
+                InsertCommand = new SqlCommand(String.Format("SET NOCOUNT ON;INSERT INTO {0} ({1}) VALUES ({2}); SELECT SCOPE_IDENTITY() AS NewID;", Table, fieldNames, fieldValues), cn);
                 Helper.AttachParameters(InsertCommand, parameters);
 
                 cn.Open();
@@ -697,8 +702,8 @@ namespace Valrovio.Framework.Database
             string fieldNames = string.Join(",", sqlNames.ToArray());
             string fieldValues = string.Join(",", sqlValues.ToArray());
 
-            //  INSERT INTO Test (ColA, ColB, ColC) VALUES(@ColA,@ColB,@ColC) ; SELECT @@IDENTITY AS NewID; 
-            InsertCommand = new SqlCommand(String.Format("set ansi_warnings off;SET NOCOUNT ON;INSERT INTO {0} ({1}) VALUES ({2}); SELECT @@IDENTITY AS NewID;set ansi_warnings on;", Table, fieldNames, fieldValues), cn);
+            //  INSERT INTO Test (ColA, ColB, ColC) VALUES(@ColA,@ColB,@ColC) ; SELECT SCOPE_IDENTITY() AS NewID; 
+            InsertCommand = new SqlCommand(String.Format("set ansi_warnings off;SET NOCOUNT ON;INSERT INTO {0} ({1}) VALUES ({2}); SELECT SCOPE_IDENTITY() AS NewID;set ansi_warnings on;", Table, fieldNames, fieldValues), cn);
             Helper.AttachParameters(InsertCommand, parameters);
 
             try

@@ -17,11 +17,12 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "RESTORE DATABASE @database FROM DISK = @backupFile WITH REPLACE ";
                 cmd.Parameters.AddWithValue("@database", RestoredDatabaseName);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -45,12 +46,13 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "RESTORE DATABASE @database FROM DISK = @backupFile WITH REPLACE , MEDIAPASSWORD = @mediaPassword";
                 cmd.Parameters.AddWithValue("@database", RestoredDatabaseName);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Parameters.AddWithValue("@mediaPassword", MediaPassword ?? string.Empty);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -74,11 +76,12 @@ namespace Valrovio.Framework.Database
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
                 cmd.CommandText = "RESTORE DATABASE @database FROM DISK = @backupFile WITH REPLACE ";
                 cmd.Parameters.AddWithValue("@database", RestoredDatabaseName);
                 cmd.Parameters.AddWithValue("@backupFile", BackupFileName);
                 cmd.Connection = cn;
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

@@ -257,10 +257,18 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>Turns the T-SQL forms the library uses into SQLite.</summary>
-        public static string Translate(string sql)
+        /// <summary>
+        /// Turns the T-SQL forms the library uses into SQLite. @@IDENTITY is the session's last
+        /// inserted rowid in any table, triggers included; SCOPE_IDENTITY() is SQLite's own
+        /// last_insert_rowid(), which leaves out the rows that triggers insert.
+        /// </summary>
+        public string Translate(string sql)
         {
-            sql = Regex.Replace(sql, @"@@identity", "last_insert_rowid()", s_Options);
+            sql = Regex.Replace(sql, @"@@identity", m_Session.LastIdentity.HasValue ? m_Session.LastIdentity.ToString() : "NULL", s_Options);
+            sql = Regex.Replace(sql, @"\bscope_identity\s*\(\s*\)", "last_insert_rowid()", s_Options);
+            sql = Regex.Replace(sql, @"@@spid\b", m_Session.Spid.ToString(), s_Options);
+            sql = Regex.Replace(sql, @"^create\s+trigger\s+(?<name>\S+)\s+on\s+(?<table>\S+)\s+(after|for)\s+(?<event>insert|update|delete)\s+as\s+(?<body>.+)$",
+                "CREATE TRIGGER ${name} AFTER ${event} ON ${table} FOR EACH ROW BEGIN ${body}; END", s_Options);
             sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')", s_Options);
             sql = Regex.Replace(sql, @"\bdb_name\s*\(\s*(\w+)\s*\)", "(SELECT named_name FROM master.sysdatabasenames WHERE named_dbid = $1)", s_Options);
             sql = Regex.Replace(sql, @"(\[dbo\]|\bdbo)\s*\.\s*", string.Empty, s_Options);

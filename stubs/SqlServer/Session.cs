@@ -24,6 +24,7 @@ namespace SqlServerStandIn
         DatabaseInfo m_LoginDatabase;
         DatabaseInfo m_Database;
         SqliteConnection m_Connection;
+        long? m_LastIdentity;
 
         public Session(Server server, TcpClient client)
         {
@@ -50,6 +51,12 @@ namespace SqlServerStandIn
         public SqliteConnection Connection
         {
             get { return m_Connection; }
+        }
+
+        /// <summary>The rowid of the session's last insert, in any table and scope; null before any.</summary>
+        public long? LastIdentity
+        {
+            get { return m_LastIdentity; }
         }
 
         public void Run()
@@ -263,6 +270,13 @@ namespace SqlServerStandIn
         {
             SqliteConnection connection = Server.Open(database.FileName);
             Server.Run(connection, "ATTACH DATABASE @file AS master", Server.Values("@file", m_Server.MasterFile));
+            connection.Update += (sender, e) =>
+            {
+                if (e.Event == UpdateEventType.Insert)
+                {
+                    m_LastIdentity = e.RowId;
+                }
+            };
             if (m_Connection != null)
             {
                 m_Connection.Close();

@@ -24,10 +24,10 @@ namespace Valrovio.Framework.Tests
         {
             string path = Path.GetTempFileName();
             DBExport.ExportDataTableToFile(Table(), path, ",", "\"");
-            Assert.Equal("Id,Name,Remark,\r\n\"1\",\"Ann\",\"say \"\"hi\"\"\",\r\n\"2\",\"Bob\",\"\",\r\n", File.ReadAllText(path));
+            Assert.Equal("Id,Name,Remark\r\n\"1\",\"Ann\",\"say \"\"hi\"\"\"\r\n\"2\",\"Bob\",\"\"\r\n", File.ReadAllText(path));
 
             DBExport.ExportDataTableToFile(Table(), path, ";", "");
-            Assert.Equal("Id;Name;Remark;\r\n1;Ann;say \"hi\";\r\n2;Bob;;\r\n", File.ReadAllText(path));
+            Assert.Equal("Id;Name;Remark\r\n1;Ann;say \"hi\"\r\n2;Bob;\r\n", File.ReadAllText(path));
 
             DBExport.ExportDataTableToFile(Table(), path, "|", new[] { "Name", "Id" });
             Assert.Equal("Name|Id\r\nAnn|1\r\nBob|2\r\n", File.ReadAllText(path));
@@ -38,7 +38,7 @@ namespace Valrovio.Framework.Tests
         public void ExportToString_FixedWidthDelimitedAndSelectedColumns()
         {
             Assert.Equal("Id    Name  Remark\r\n1     Ann   say \"hi\"\r\n2     Bob         \r\n", DBExport.ExportDataTableToString(Table(), 6));
-            Assert.Equal("Id\tName\tRemark\t\r\n1\tAnn\tsay \"hi\"\t\r\n2\tBob\t\t\r\n", DBExport.ExportDataTableToString(Table(), "\t"));
+            Assert.Equal("Id\tName\tRemark\r\n1\tAnn\tsay \"hi\"\r\n2\tBob\t\r\n", DBExport.ExportDataTableToString(Table(), "\t"));
             Assert.Equal("Remark,Id\r\nsay \"hi\",1\r\n,2\r\n", DBExport.ExportDataTableToString(Table(), ",", new[] { "Note", "Id" }));
             Assert.Throws<NullReferenceException>(() => DBExport.ExportDataTableToString(Table(), ",", new[] { "Nope" }));
         }

@@ -93,10 +93,18 @@ namespace Valrovio.Framework.Tests
         [Fact]
         public void Lookup_StaticAndInstanceForms()
         {
-            string connection = m_Sql.ConnectionString(m_Sql.NewDatabase());
+            string database = m_Sql.NewDatabase();
+            string connection = m_Sql.ConnectionString(database);
             Lookup lookup = new Lookup(connection);
 
             Assert.Equal(2, Lookup.DCount("items", "qty > 0", connection));
+            // The static DCount closes its connection: the session leaves the server.
+            DBMaintenance maintenance = new DBMaintenance(m_Sql.ConnectionString("master"));
+            for (int i = 0; i < 50 && maintenance.GetConnectedProcessCount(database) > 0; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal(0, maintenance.GetConnectedProcessCount(database));
             Assert.Equal(2, lookup.DCount("items", "qty > 0"));
             Assert.Equal(1, Lookup.DCountWithParameter("items", "name = @name", connection, new SqlParameter("@name", "pear")));
             Assert.Equal(1, lookup.DCountWithParameter("items", "qty >= @qty", new SqlParameter("@qty", 4)));
@@ -136,12 +144,16 @@ namespace Valrovio.Framework.Tests
             Assert.Equal(1, Execute.InsertValues("items", connection, new SqlParameter("name", "fig"), new SqlParameter("qty", 2)));
             Assert.Equal(4, Execute.RunCommand("UPDATE items SET price = 1.5 WHERE price IS NULL OR price < 1", connection));
 
+            // A trigger's insert into another identity table does not change the id returned.
+            m_Sql.Run(database, "CREATE TABLE audit (id int IDENTITY(1,1) PRIMARY KEY, note nvarchar(50))");
+            m_Sql.Run(database, "CREATE TRIGGER items_audit ON dbo.items AFTER INSERT AS INSERT INTO dbo.audit (note) VALUES ('added')");
             Assert.Equal(5, Convert.ToInt32(Execute.InsertValuesReturnIdentity("items", "id", connection, new SqlParameter("name", "kiwi"), new SqlParameter("qty", 1))));
             Assert.Equal(6, Convert.ToInt32(Execute.InsertValuesReturnIdentityAnsiWarningsOff("items", "id", connection, new SqlParameter("name", "lime"), new SqlParameter("price", 2.25))));
 
             Assert.Equal("green apple", m_Sql.Run(database, "SELECT name FROM items WHERE id = 1"));
             Assert.Equal(18, m_Sql.Run(database, "SELECT SUM(qty) FROM items WHERE id <= 2"));
             Assert.Equal(2.25, m_Sql.Run(database, "SELECT price FROM items WHERE name = 'lime'"));
+            Assert.Equal(2, m_Sql.Run(database, "SELECT COUNT(*) FROM audit"));
             Assert.Throws<SqlException>(() => Execute.InsertValues("items", connection, new SqlParameter("nosuchcolumn", 1)));
         }
     }

@@ -39,6 +39,13 @@ namespace Valrovio.Framework.Tests
                 Assert.ThrowsAny<Exception>(() => new SqlCommand("SELECT COUNT(*) FROM items", first).ExecuteScalar());
             }
             Assert.Equal(0, m_Maintenance.GetConnectedProcessCount(null));
+
+            // From a connection to the database itself: its own session is spared, the others end.
+            using (SqlConnection other = Open(database))
+            {
+                new DBMaintenance(m_Sql.ConnectionString(database)).KillProcesses(database);
+                Assert.ThrowsAny<Exception>(() => new SqlCommand("SELECT COUNT(*) FROM items", other).ExecuteScalar());
+            }
         }
 
         [Fact]
