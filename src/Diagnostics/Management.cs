@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Management;
 using System.Security.Cryptography;
@@ -8,23 +9,26 @@ namespace Valrovio.Framework.Diagnostics
     {
         public static string GetManagementValue(string TableName, string MethodName)
         {
-            ManagementObjectSearcher systemClass = new ManagementObjectSearcher("SELECT * FROM Win32_" + TableName);
-
-            string str = string.Empty;
-            ManagementObjectCollection objCol = systemClass.Get();
-            foreach (ManagementObject manObj in objCol)
+            using (ManagementObjectSearcher systemClass = new ManagementObjectSearcher("SELECT * FROM Win32_" + TableName))
             {
-                if (str != string.Empty)
+                string str = string.Empty;
+                using (ManagementObjectCollection objCol = systemClass.Get())
                 {
-                    break;
+                    foreach (ManagementObject manObj in objCol)
+                    {
+                        if (str != string.Empty)
+                        {
+                            break;
 
+                        }
+
+                        str = Convert.ToString(manObj.Properties[MethodName].Value);
+
+                    }
                 }
 
-                str = manObj.Properties[MethodName].Value.ToString();
-
+                return str;
             }
-
-            return str;
         }
 
         public static List<PropertyData> GetManagementPropertyDataList(string TableName)
@@ -35,17 +39,19 @@ namespace Valrovio.Framework.Diagnostics
 
             List<PropertyData> list = new List<PropertyData>();
 
-            systemClass = new ManagementObjectSearcher("SELECT * FROM " + TableName);
-            
-            foreach (ManagementObject each in systemClass.Get())
+            using (systemClass = new ManagementObjectSearcher("SELECT * FROM " + TableName))
+            using (ManagementObjectCollection objCol = systemClass.Get())
             {
-                counter++;
-
-                PropertyDataCollection propcol = each.Properties;
-
-                foreach (PropertyData dataItem in propcol)
+                foreach (ManagementObject each in objCol)
                 {
-                    list.Add(dataItem);
+                    counter++;
+
+                    PropertyDataCollection propcol = each.Properties;
+
+                    foreach (PropertyData dataItem in propcol)
+                    {
+                        list.Add(dataItem);
+                    }
                 }
             }
 

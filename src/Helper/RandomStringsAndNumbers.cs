@@ -16,14 +16,13 @@ namespace Valrovio.Framework.Helper
         }
 
         /// <summary>
-        /// Produces uppercase A to Z; the loop runs through the length inclusively, so a length of
-        /// 5 yields 6 letters and 0 yields one.
+        /// Produces uppercase A to Z, as many letters as the length asks.
         /// </summary>
         private static string GenerateRandomString(int intLenghtOfString)
         {
            StringBuilder sb = new StringBuilder();
            System.Random rand = new System.Random();
-           for (int i = 0; i <= intLenghtOfString; i++)
+           for (int i = 0; i < intLenghtOfString; i++)
            {
                // NextDouble is below 1, so the floor is 0 to 25 and adding 65 stays within 'A' to
                // 'Z'.

@@ -15,8 +15,10 @@ namespace Valrovio.Framework.Installation
       nv.Add("AssemblyVersion", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
       nv.Add("Language", System.Threading.Thread.CurrentThread.CurrentCulture.ToString());
 
-      WebClient wc = new WebClient();
-      wc.UploadValues(ReportingURI, "POST", nv);
+      using (WebClient wc = new WebClient())
+      {
+        wc.UploadValues(ReportingURI, "POST", nv);
+      }
     }
 
     public static void ReportWeb(NameValueCollection nv, string ReportingURI, string AssemblyVersion)
@@ -28,8 +30,10 @@ namespace Valrovio.Framework.Installation
       nv.Add("AssemblyVersion", AssemblyVersion);
       nv.Add("Language", System.Threading.Thread.CurrentThread.CurrentCulture.ToString());
 
-      WebClient wc = new WebClient();
-      wc.UploadValues(ReportingURI, "POST", nv);
+      using (WebClient wc = new WebClient())
+      {
+        wc.UploadValues(ReportingURI, "POST", nv);
+      }
     }
 
   }

@@ -14,9 +14,13 @@ namespace Valrovio.Framework.Network
                 clnt.Connect(hostname, port);
                 return true;
             }
-            catch (Exception ex)
+            catch (SocketException)
             {
-                throw ex;
+                return false;
+            }
+            finally
+            {
+                clnt.Close();
             }
 
         }

@@ -5,8 +5,8 @@ using System.Management;
 namespace Valrovio.Framework.Service
 {
     /// <summary>
-    /// Thin wrapper over the Win32 service control manager; every handle is a plain int and zero
-    /// means the call failed.
+    /// Thin wrapper over the Win32 service control manager; every handle is pointer-sized
+    /// (IntPtr) and zero means the call failed.
     /// </summary>
     public class ServiceConfiguration
     {
@@ -17,15 +17,15 @@ namespace Valrovio.Framework.Service
         [DllImport("kernel32.dll")]  
         public static extern int GetLastError();    
         [DllImport("advapi32.dll")]    
-        public static extern int OpenSCManager(        
+        public static extern IntPtr OpenSCManager(        
             string machineName,        
             string databaseName,       
             ServiceControlAccessRights desiredAccess);  
         [DllImport("advapi32.dll")]    
-        public static extern bool CloseServiceHandle(int hSCObject);  
+        public static extern bool CloseServiceHandle(IntPtr hSCObject);  
         [DllImport("advapi32.dll")]  
-        public static  extern int CreateService(     
-            int hSCManager,      
+        public static  extern IntPtr CreateService(     
+            IntPtr hSCManager,      
             string serviceName,     
             string displayName,     
             ServiceControlAccessRights desiredAccess,     
@@ -39,20 +39,20 @@ namespace Valrovio.Framework.Service
             string serviceStartName,     
             string password  ); 
         [DllImport("advapi32.dll")]  
-        public static extern int OpenService(      
-            int hSCManager,       
+        public static extern IntPtr OpenService(      
+            IntPtr hSCManager,       
             string serviceName,       
             ServiceControlAccessRights desiredAccess  );  
         [DllImport("advapi32.dll")]   
-        public static extern int LockServiceDatabase(int handle);
+        public static extern IntPtr LockServiceDatabase(IntPtr handle);
         [DllImport("advapi32.dll")]    
-        public static extern bool UnlockServiceDatabase(int handle);
+        public static extern bool UnlockServiceDatabase(IntPtr handle);
         /// <summary>
         /// Null strings and IntPtr.Zero tell the service manager to leave that setting unchanged.
         /// </summary>
         [DllImport("advapi32.dll")]
         public static extern bool ChangeServiceConfig(
-             int hService,
+             IntPtr hService,
            ServiceControlType dwServiceType,
            ServiceStartType startType,
            ServiceErrorType errorControl,
@@ -145,18 +145,19 @@ namespace Valrovio.Framework.Service
              try
              {          
                   ///Open Service control manager          
-                int hSCManager =
+                IntPtr hSCManager =
                     OpenSCManager(null, null, ServiceControlAccessRights.AllAccess);  
-                if (hSCManager == 0)          
+                if (hSCManager == IntPtr.Zero)          
                 {   
                     return false;          
                 }                  /// Open service           
                 // Requests service-manager rights rather than the service-specific ChangeConfig
                 // right.
-                int hService = OpenService(hSCManager, strServiceName,
+                IntPtr hService = OpenService(hSCManager, strServiceName,
                     ServiceControlAccessRights.AllAccess);          
-                if (hService == 0)          
+                if (hService == IntPtr.Zero)          
                 {           
+                    CloseServiceHandle(hSCManager);
                     return false;          
                 }
                 
@@ -166,6 +167,8 @@ namespace Valrovio.Framework.Service
                 servicestarttype, serviceerrortype, null, null,
                 IntPtr.Zero, null, strStartName, strStartPass, null
                 );
+                CloseServiceHandle(hService);
+                CloseServiceHandle(hSCManager);
                 return res;
          }
          catch (Exception exp)
@@ -184,24 +187,24 @@ namespace Valrovio.Framework.Service
             try
             {     
                 ///Open Service control manager
-                int hSCManager =
+                IntPtr hSCManager =
                     OpenSCManager(null, null, ServiceControlAccessRights.AllAccess);  
-                if (hSCManager == 0)          
+                if (hSCManager == IntPtr.Zero)          
                 {   
                     return false;          
                 }
             ////Install the service with display name and service name.  
-            int hService = CreateService(hSCManager, strServiceName, strDispName,
+            IntPtr hService = CreateService(hSCManager, strServiceName, strDispName,
                 ServiceControlAccessRights.StandardRightsRequired
                 | ServiceControlAccessRights.CreateService
                 | ServiceControlAccessRights.ModifyBootConfig,
                 ServiceControlType.OwnProcess
-                | ServiceControlType.InteractiveProcess, //set this flag to enable      
-            //service to interact with the desktop.          
+                | (strStartName == null ? ServiceControlType.InteractiveProcess : 0), //set this flag to enable      
+            //service to interact with the desktop; only LocalSystem (no account name) may.          
                 ServiceStartType.DemandStart,
                 ServiceErrorType.ErrorNormal, strPath, null, null,
                 null, strStartName, strStartPass  );
-              if (hService == 0)          
+              if (hService == IntPtr.Zero)          
         {           
             // Read before anything else so a following call cannot change the error code, though
             // the value is not passed back to the caller.

@@ -18,7 +18,7 @@ namespace Valrovio.Framework.Validation
 
             string strRegex = @"^([\w\!\#$\%\&\'\*\+\-\/\=\?\^\`{\|\}\~]+\.)*[\w\!\#$\%\&\'\*\+\-\/\=\?\^\`{\|\}\~]+@((((([a-z0-9]{1}[a-z0-9\-]{0,62}[a-z0-9]{1})|[a-z])\.)+[a-z]{2,6})|(\d{1,3}\.){3}\d{1,3}(\:\d{1,5})?)$";
 
-            Regex re = new Regex(strRegex);
+            Regex re = new Regex(strRegex, RegexOptions.IgnoreCase);
             if (re.IsMatch(inputEmail))
             {
                 return true;

@@ -6,17 +6,21 @@
  *   name, display name, type, start type, error control, binary path, start name
  * The file is the one named by the environment variable SCM_STANDIN_FILE, or services.txt in the
  * current folder. The same code is built as libadvapi32.so and libkernel32.so; the last error
- * is kept in the process environment so that both copies see it.
+ * is kept in the process environment so that both copies see it. Handles are pointers, as on
+ * Windows: the manager's is a static object's address, a service's the address of its name,
+ * kept in a table until CloseServiceHandle frees it.
  */
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
 #define ERROR_SERVICE_EXISTS 1073
 #define ERROR_INVALID_HANDLE 6
-#define SCM_HANDLE 1
-#define FIRST_SERVICE_HANDLE 100
+#define ERROR_INVALID_PARAMETER 87
+#define SERVICE_INTERACTIVE_PROCESS 0x100
 #define MAX_SERVICES 256
 #define MAX_HANDLES 1024
 #define FIELDS 7
@@ -27,8 +31,9 @@ typedef struct
     char fields[FIELDS][LINE_SIZE / FIELDS];
 } service_t;
 
+static char s_manager, s_lock;
 static char *s_handles[MAX_HANDLES];
-static int s_handle_count = 0;
+#define SCM_HANDLE ((intptr_t)&s_manager)
 
 static void set_last_error(int code)
 {
@@ -108,18 +113,31 @@ static int find_service(const service_t *services, int count, const char *name)
     return -1;
 }
 
-static int new_service_handle(const char *name)
+/* The slot of an open service handle, or -1; a zero handle finds the first free slot. */
+static int handle_slot(intptr_t handle)
 {
-    if (s_handle_count >= MAX_HANDLES)
-        return 0;
-    s_handles[s_handle_count] = strdup(name);
-    return FIRST_SERVICE_HANDLE + s_handle_count++;
+    int i;
+    for (i = 0; i < MAX_HANDLES; i++)
+    {
+        if ((intptr_t)s_handles[i] == handle)
+            return i;
+    }
+    return -1;
 }
 
-static const char *handle_name(int handle)
+static intptr_t new_service_handle(const char *name)
 {
-    int index = handle - FIRST_SERVICE_HANDLE;
-    return (index >= 0 && index < s_handle_count) ? s_handles[index] : NULL;
+    int slot = handle_slot(0);
+    if (slot < 0)
+        return 0;
+    s_handles[slot] = strdup(name);
+    return (intptr_t)s_handles[slot];
+}
+
+static const char *handle_name(intptr_t handle)
+{
+    int slot = handle ? handle_slot(handle) : -1;
+    return slot >= 0 ? s_handles[slot] : NULL;
 }
 
 static void set_text(service_t *service, int field, const char *value)
@@ -132,27 +150,32 @@ static void set_number(service_t *service, int field, int value)
     snprintf(service->fields[field], sizeof(service->fields[field]), "%d", value);
 }
 
-int OpenSCManager(const char *machineName, const char *databaseName, int desiredAccess)
+intptr_t OpenSCManager(const char *machineName, const char *databaseName, int desiredAccess)
 {
     return SCM_HANDLE;
 }
 
-int CloseServiceHandle(int handle)
+int CloseServiceHandle(intptr_t handle)
+{
+    int slot = handle ? handle_slot(handle) : -1;
+    if (slot < 0)
+        return handle == SCM_HANDLE;
+    free(s_handles[slot]);
+    s_handles[slot] = NULL;
+    return 1;
+}
+
+intptr_t LockServiceDatabase(intptr_t handle)
+{
+    return handle == SCM_HANDLE ? (intptr_t)&s_lock : 0;
+}
+
+int UnlockServiceDatabase(intptr_t handle)
 {
     return 1;
 }
 
-int LockServiceDatabase(int handle)
-{
-    return handle == SCM_HANDLE ? SCM_HANDLE + 1 : 0;
-}
-
-int UnlockServiceDatabase(int handle)
-{
-    return 1;
-}
-
-int CreateService(int scm, const char *serviceName, const char *displayName, int desiredAccess,
+intptr_t CreateService(intptr_t scm, const char *serviceName, const char *displayName, int desiredAccess,
                   int serviceType, int startType, int errorControl, const char *pathName,
                   const char *loadOrderGroup, const char *tagId, const char *dependencies,
                   const char *serviceStartName, const char *password)
@@ -163,6 +186,13 @@ int CreateService(int scm, const char *serviceName, const char *displayName, int
     if (scm != SCM_HANDLE || !serviceName)
     {
         set_last_error(ERROR_INVALID_HANDLE);
+        return 0;
+    }
+    /* Only LocalSystem (no account name) may run a service that interacts with the desktop. */
+    if ((serviceType & SERVICE_INTERACTIVE_PROCESS) && serviceStartName && strcasecmp(serviceStartName, "LocalSystem") != 0
+        && strcasecmp(serviceStartName, ".\\LocalSystem") != 0)
+    {
+        set_last_error(ERROR_INVALID_PARAMETER);
         return 0;
     }
     count = load_services(services);
@@ -185,7 +215,7 @@ int CreateService(int scm, const char *serviceName, const char *displayName, int
     return new_service_handle(serviceName);
 }
 
-int OpenService(int scm, const char *serviceName, int desiredAccess)
+intptr_t OpenService(intptr_t scm, const char *serviceName, int desiredAccess)
 {
     static service_t services[MAX_SERVICES];
     int count = load_services(services);
@@ -199,7 +229,7 @@ int OpenService(int scm, const char *serviceName, int desiredAccess)
     return new_service_handle(serviceName);
 }
 
-int ChangeServiceConfig(int service, int serviceType, int startType, int errorControl,
+int ChangeServiceConfig(intptr_t service, int serviceType, int startType, int errorControl,
                         const char *binaryPathName, const char *loadOrderGroup, void *tagId,
                         const char *dependencies, const char *serviceStartName,
                         const char *password, const char *displayName)

@@ -56,9 +56,15 @@ namespace Valrovio.Framework.Tests
             try
             {
                 Assert.True(PortTester.ConnectToPortSuccessful("127.0.0.1", open));
+                // The test's client is closed: the listener's side reads the end of the stream.
+                using (TcpClient accepted = listener.AcceptTcpClient())
+                {
+                    accepted.ReceiveTimeout = 2000;
+                    Assert.Equal(0, accepted.GetStream().Read(new byte[1], 0, 1));
+                }
                 Assert.True(PortTester.ConnectToPortSuccessful("127.0.0.1", open, 2000));
                 Assert.False(PortTester.ConnectToPortSuccessful("127.0.0.1", closed, 2000));
-                Assert.ThrowsAny<SocketException>(() => PortTester.ConnectToPortSuccessful("127.0.0.1", closed));
+                Assert.False(PortTester.ConnectToPortSuccessful("127.0.0.1", closed));
             }
             finally
             {
@@ -155,6 +161,7 @@ namespace Valrovio.Framework.Tests
         {
             Assert.True(CommonFields.IsValidEmail("first.last+tag@mail.example.com"));
             Assert.True(CommonFields.IsValidEmail("user@127.0.0.1"));
+            Assert.True(CommonFields.IsValidEmail("User@Mail.Example.COM"));
             Assert.False(CommonFields.IsValidEmail("no-at-sign.example.com"));
             Assert.False(CommonFields.IsValidEmail("user@example"));
             Assert.False(CommonFields.IsValidEmail(""));

@@ -55,7 +55,9 @@ namespace Valrovio.Framework.Network.WebServiceUtilities
         {
             // The prefix keeps these entries apart from other cache items that share the same key
             // text.
-            if (httpcontext.Cache[KEY_IDENTIFIER + Key] == null)
+            // The entry is read once, so it cannot expire between the check and its use.
+            UniqueHit info = (UniqueHit)httpcontext.Cache[KEY_IDENTIFIER + Key];
+            if (info == null)
             {
                 UniqueHit firsthit = new UniqueHit(DateTime.UtcNow, 1);
                 // The expiry is absolute from the first hit, so the window does not slide. For
@@ -65,20 +67,20 @@ namespace Valrovio.Framework.Network.WebServiceUtilities
             }
             else
             {
-                // The entry can expire between the null check and this read, in which case the
-                // cast gets null.
-                UniqueHit info = (UniqueHit)httpcontext.Cache[KEY_IDENTIFIER + Key];
-                // A blocked request is not counted, so blocking does not extend or grow the
-                // window.
-                if (info.NumberOfHits >= MaxRequestsWithinPeriod)
+                // The check and the count are made under a lock on the cached object, so
+                // concurrent requests lose no increments and cannot pass the limit together.
+                lock (info)
                 {
-                    //--block out if this is passed
-                    return true;
-                }
+                    // A blocked request is not counted, so blocking does not extend or grow the
+                    // window.
+                    if (info.NumberOfHits >= MaxRequestsWithinPeriod)
+                    {
+                        //--block out if this is passed
+                        return true;
+                    }
 
-                // The cached object is changed in place without a lock, so concurrent requests can
-                // lose increments.
-                info.NumberOfHits++;
+                    info.NumberOfHits++;
+                }
             }
 
             return false;
