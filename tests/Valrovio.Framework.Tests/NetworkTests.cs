@@ -56,7 +56,7 @@ namespace Valrovio.Framework.Tests
             try
             {
                 Assert.True(PortTester.ConnectToPortSuccessful("127.0.0.1", open));
-                // The test's client is closed: the listener's side reads the end of the stream.
+                // PortTester's client is closed: the listener's side reads the end of the stream.
                 using (TcpClient accepted = listener.AcceptTcpClient())
                 {
                     accepted.ReceiveTimeout = 2000;
