@@ -80,7 +80,6 @@ namespace Valrovio.Framework.Database
         public static void ExportDataTableToFile(DataTable DataTable, string FilePath, string DelimeterCharacter, string[] Columns)
         {
             int k;
-            DataRow dr;
             // Only the named columns are exported, in the order given. An unknown name throws
             // because Columns[name] returns null.
             StreamWriter sw = File.CreateText(FilePath);
@@ -100,9 +99,8 @@ namespace Valrovio.Framework.Database
                 }
                 sw.Write("\r\n");
 
-                foreach (DataRow tempLoopVar_dr in DataTable.Rows)
+                foreach (DataRow dr in DataTable.Rows)
                 {
-                    dr = tempLoopVar_dr;
                     k = 0;
                     foreach (string ColumnName in Columns)
                     {
@@ -214,7 +212,6 @@ namespace Valrovio.Framework.Database
         public static string ExportDataTableToString(DataTable DataTable, string DelimeterCharacter, string[] Columns)
         {
             int k;
-            DataRow dr;
             StringBuilder sb = new StringBuilder(1024);
             k = 0;
             foreach (string ColumnName in Columns)
@@ -230,9 +227,8 @@ namespace Valrovio.Framework.Database
             }
             sb.Append("\r\n");
 
-            foreach (DataRow tempLoopVar_dr in DataTable.Rows)
+            foreach (DataRow dr in DataTable.Rows)
             {
-                dr = tempLoopVar_dr;
                 k = 0;
                 foreach (string ColumnName in Columns)
                 {
