@@ -115,7 +115,6 @@ namespace Valrovio.Framework.Database
         {
             SqlConnection conn = new SqlConnection();
             SqlCommand cmd = new SqlCommand();
-            ArrayList alSpids = new ArrayList();
 
 
 

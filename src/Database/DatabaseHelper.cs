@@ -286,10 +286,9 @@ namespace Valrovio.Framework.Database
     /// <param name="DatabaseName">Name of the database.</param>
     public void DeleteDatabaseFiles(string DatabasePath, string DatabaseName)
     {
-      string Pa, DirectoryPath, FileNameMdf, FileNameLdf;
+      string DirectoryPath, FileNameMdf, FileNameLdf;
 
-      Pa = DatabasePath;
-      DirectoryPath = Pa.Substring(0, Pa.LastIndexOf(Path.DirectorySeparatorChar));
+      DirectoryPath = DatabasePath.Substring(0, DatabasePath.LastIndexOf(Path.DirectorySeparatorChar));
 
       FileNameMdf = DirectoryPath + Path.DirectorySeparatorChar + DatabaseName + ".mdf";
       FileNameLdf = DirectoryPath + Path.DirectorySeparatorChar + DatabaseName + "_log.ldf";

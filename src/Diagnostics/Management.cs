@@ -35,8 +35,6 @@ namespace Valrovio.Framework.Diagnostics
         {
             ManagementObjectSearcher systemClass;
 
-            int counter = 0;
-
             List<PropertyData> list = new List<PropertyData>();
 
             using (systemClass = new ManagementObjectSearcher("SELECT * FROM " + TableName))
@@ -44,8 +42,6 @@ namespace Valrovio.Framework.Diagnostics
             {
                 foreach (ManagementObject each in objCol)
                 {
-                    counter++;
-
                     PropertyDataCollection propcol = each.Properties;
 
                     foreach (PropertyData dataItem in propcol)
