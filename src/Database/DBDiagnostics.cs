@@ -138,7 +138,7 @@ namespace Valrovio.Framework.Database
         /// </summary>
         public static List<string> FindServers(string InstanceName)
         {
-            List<string> ArrayList = new List<string>();
+            List<string> servers = new List<string>();
 
             // The enumerator broadcasts on the network, so results depend on firewalls and on
             // whether the Browser service is running. The call can take several seconds.
@@ -150,10 +150,10 @@ namespace Valrovio.Framework.Database
                 // including rows for default instances that have no instance name.
                 if (dr[dt.Columns["InstanceName"]].ToString().ToLower() == InstanceName.ToLower() || string.IsNullOrEmpty(InstanceName))
                 {
-                    ArrayList.Add(dr[dt.Columns["ServerName"]].ToString());
+                    servers.Add(dr[dt.Columns["ServerName"]].ToString());
                 }
             }
-            return ArrayList;
+            return servers;
         }
 
 

@@ -518,13 +518,13 @@ namespace Valrovio.Framework.Database
             try
             {
                 cn.Open();
-                SqlCommand InsertCommand = new SqlCommand();
-                InsertCommand.Connection = cn;
-                InsertCommand.CommandType = CommandType.Text;
+                SqlCommand UpdateCommand = new SqlCommand();
+                UpdateCommand.Connection = cn;
+                UpdateCommand.CommandType = CommandType.Text;
 
-                InsertCommand.CommandText = string.Format("UPDATE {0} SET {1} = @value WHERE {2}", Table, Column, Filter);
-                InsertCommand.Parameters.AddWithValue("@value", Value);
-                ret = InsertCommand.ExecuteNonQuery();
+                UpdateCommand.CommandText = string.Format("UPDATE {0} SET {1} = @value WHERE {2}", Table, Column, Filter);
+                UpdateCommand.Parameters.AddWithValue("@value", Value);
+                ret = UpdateCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -549,13 +549,13 @@ namespace Valrovio.Framework.Database
             try
             {
                 cn.Open();
-                SqlCommand InsertCommand = new SqlCommand();
-                InsertCommand.Connection = cn;
-                InsertCommand.CommandType = CommandType.Text;
+                SqlCommand UpdateCommand = new SqlCommand();
+                UpdateCommand.Connection = cn;
+                UpdateCommand.CommandType = CommandType.Text;
 
-                InsertCommand.CommandText = string.Format("UPDATE {0} SET {1} = @value WHERE {2}", Table, Column, Filter);
-                InsertCommand.Parameters.AddWithValue("@value", Value);
-                ret = InsertCommand.ExecuteNonQuery();
+                UpdateCommand.CommandText = string.Format("UPDATE {0} SET {1} = @value WHERE {2}", Table, Column, Filter);
+                UpdateCommand.Parameters.AddWithValue("@value", Value);
+                ret = UpdateCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -617,15 +617,15 @@ namespace Valrovio.Framework.Database
         public static int RunCommand(string commandstring, string Connection)
         {
             SqlConnection cn = new SqlConnection(Connection);
-            SqlCommand InsertCommand;
+            SqlCommand Command;
             int ret = 0;
 
             try
             {
-                InsertCommand = new SqlCommand(commandstring, cn);
+                Command = new SqlCommand(commandstring, cn);
                 cn.Open();
 
-                ret = InsertCommand.ExecuteNonQuery();
+                ret = Command.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

@@ -206,7 +206,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
             DateTime enddaylightsavingstime = GetTransitionDateFromDateTime(dateutc, rule.TransitionEnd);
 
             DateTime utcdatewithdaylightsavings;
-            TimeSpan timespanwithstavingsdaylight;
+            TimeSpan timespanwithdaylightsavings;
             DateTime utcdatewithoutdaylightsavings;
             TimeSpan timespanwithoutdaylightsavings;
             bool useutctime = false;
@@ -215,7 +215,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
             // Two candidate local times are built: one with the daylight delta and one without.
             // For example, UTC 12:00 with base +02:00 and delta 1h gives 15:00 and 14:00.
             utcdatewithdaylightsavings = dateutc.AddHours(timezone.BaseUtcOffset.TotalHours + rule.DaylightDelta.TotalHours);
-            timespanwithstavingsdaylight = timezone.BaseUtcOffset + rule.DaylightDelta;
+            timespanwithdaylightsavings = timezone.BaseUtcOffset + rule.DaylightDelta;
             utcdatewithoutdaylightsavings = dateutc.AddHours(timezone.BaseUtcOffset.TotalHours);
             timespanwithoutdaylightsavings = timezone.BaseUtcOffset;
             // This holds only when the base offset is negative, that is, for zones west of UTC.
@@ -255,9 +255,9 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                         {
                             return timespanwithoutdaylightsavings;
                         }
-                        return timespanwithstavingsdaylight;
+                        return timespanwithdaylightsavings;
                     }
-                    return timespanwithstavingsdaylight;
+                    return timespanwithdaylightsavings;
                 }
                 else if (dateutc < startdaylightsavingstime && dateutc >= enddaylightsavingstime)
                 {
@@ -265,13 +265,13 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                     {
                         if (utcdatewithdaylightsavings < enddaylightsavingstime)
                         {
-                            return timespanwithstavingsdaylight;
+                            return timespanwithdaylightsavings;
                         }
                         return timespanwithoutdaylightsavings;
                     }
                     if (utcdatewithoutdaylightsavings >= startdaylightsavingstime)
                     {
-                        return timespanwithstavingsdaylight;
+                        return timespanwithdaylightsavings;
                     }
                     return timespanwithoutdaylightsavings;
                 }
@@ -279,13 +279,13 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                 {
                     if (dateutc > utcdatewithoutdaylightsavings)
                     {
-                        return timespanwithstavingsdaylight;
+                        return timespanwithdaylightsavings;
                     }
                     if (utcdatewithdaylightsavings >= enddaylightsavingstime)
                     {
                         return timespanwithoutdaylightsavings;
                     }
-                    return timespanwithstavingsdaylight;
+                    return timespanwithdaylightsavings;
                 }
             }
             else
@@ -299,7 +299,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                     {
                         if (utcdatewithoutdaylightsavings >= startdaylightsavingstime)
                         {
-                            return timespanwithstavingsdaylight;
+                            return timespanwithdaylightsavings;
                         }
                         return timespanwithoutdaylightsavings;
                     }
@@ -307,13 +307,13 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                     {
                         return timespanwithoutdaylightsavings;
                     }
-                    return timespanwithstavingsdaylight;
+                    return timespanwithdaylightsavings;
                 }
                 else if (dateutc < startdaylightsavingstime)
                 {
                     if (utcdatewithoutdaylightsavings >= startdaylightsavingstime)
                     {
-                        return timespanwithstavingsdaylight;
+                        return timespanwithdaylightsavings;
                     }
                     return timespanwithoutdaylightsavings;
                 }
@@ -323,7 +323,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                     {
                         if (utcdatewithdaylightsavings < enddaylightsavingstime)
                         {
-                            return timespanwithstavingsdaylight;
+                            return timespanwithdaylightsavings;
                         }
                         return timespanwithoutdaylightsavings;
                     }
@@ -331,7 +331,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                     {
                         return timespanwithoutdaylightsavings;
                     }
-                    return timespanwithstavingsdaylight;
+                    return timespanwithdaylightsavings;
                 }
             }
             // A zero offset is returned only when none of the branches above matched.
