@@ -86,8 +86,7 @@ namespace Valrovio.Framework.Database
             if (!String.IsNullOrEmpty(InstanceName))
                 InstanceName = "\\" + InstanceName;
 
-            string ConnectionString = "SERVER=" + ServerName + InstanceName + ";Network Library=DBMSSOCN;DATABASE=" + Database + ";User ID=" + User + ";Pwd=" + Password;
-            return ConnectionString;
+            return "SERVER=" + ServerName + InstanceName + ";Network Library=DBMSSOCN;DATABASE=" + Database + ";User ID=" + User + ";Pwd=" + Password;
         }
 
         #endregion

@@ -10,7 +10,7 @@ namespace Valrovio.Framework.Installation
     {
       nv.Add("OS", Environment.OSVersion.Version.ToString());
       nv.Add("OSFriendly", Environment.OSVersion.VersionString);
-      nv.Add("MinutesSystemStart", Convert.ToSingle((Environment.TickCount & Int32.MaxValue) / 60000).ToString());
+      nv.Add("MinutesSystemStart", ((Environment.TickCount & Int32.MaxValue) / 60000).ToString());
       nv.Add("PrimaryMonitorSize", System.Windows.Forms.SystemInformation.PrimaryMonitorSize.ToString());
       nv.Add("AssemblyVersion", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
       nv.Add("Language", System.Threading.Thread.CurrentThread.CurrentCulture.ToString());
@@ -25,7 +25,7 @@ namespace Valrovio.Framework.Installation
     {
       nv.Add("OS", Environment.OSVersion.Version.ToString());
       nv.Add("OSFriendly", Environment.OSVersion.VersionString);
-      nv.Add("MinutesSystemStart", Convert.ToSingle((Environment.TickCount & Int32.MaxValue) / 60000).ToString());
+      nv.Add("MinutesSystemStart", ((Environment.TickCount & Int32.MaxValue) / 60000).ToString());
       nv.Add("PrimaryMonitorSize", System.Windows.Forms.SystemInformation.PrimaryMonitorSize.ToString());
       nv.Add("AssemblyVersion", AssemblyVersion);
       nv.Add("Language", System.Threading.Thread.CurrentThread.CurrentCulture.ToString());
