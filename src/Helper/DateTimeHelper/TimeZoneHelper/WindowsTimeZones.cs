@@ -335,7 +335,7 @@ namespace Valrovio.Framework.Helper.DateTimeHelper.TimeZoneHelper
                 }
             }
             // A zero offset is returned only when none of the branches above matched.
-            return new TimeSpan(0);
+            return TimeSpan.Zero;
         }
 
         /// <summary>
